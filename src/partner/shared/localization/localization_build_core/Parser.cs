@@ -47,7 +47,7 @@ namespace NorveVia.Platform.Localization.Build.Core
 
     private Item.NewLine newLine(NToken lineEnd)
     {
-      return Item.NewLine._N_constant_object;
+      return Item.NewLine.cached_object;
     }
 
     private string inlineComment(NToken semicolon, NToken value)
