@@ -238,7 +238,7 @@ namespace NorveVia.Platform.Localization.Build.Core
       end = MatchLineBreak(lineStart, text);
       if (end >= 0)
         lineEnd = new NToken(lineStart, end);
-      return Complete(_newLineMemo, pos, end, () => (Item)newLine(lineEnd), ref result);
+      return Complete(_newLineMemo, pos, end, () => newLine(lineEnd), ref result);
     }
 
     private int ParseComment(int pos, string text, ref Item result)
@@ -247,11 +247,11 @@ namespace NorveVia.Platform.Localization.Build.Core
       if (TryRecall(_commentMemo, pos, ref result, out end))
         return end;
 
-      string text0 = null;
+      string commentText = null;
       Item lineEnd = null;
-      int afterComment = ParseInlineComment(pos, text, ref text0);
+      int afterComment = ParseInlineComment(pos, text, ref commentText);
       end = afterComment < 0 ? -1 : ParseNewLine(afterComment, text, ref lineEnd);
-      return Complete(_commentMemo, pos, end, () => comment(text0, lineEnd), ref result);
+      return Complete(_commentMemo, pos, end, () => comment(commentText, lineEnd), ref result);
     }
 
     private int ParseInlineComment(int pos, string text, ref string result)
@@ -437,7 +437,7 @@ namespace NorveVia.Platform.Localization.Build.Core
           }
         }
       }
-      return Complete(_pluralFormMemo, pos, end, () => (Operand)pluralForm(open, parameterOperand, colon, head, tail, close), ref result);
+      return Complete(_pluralFormMemo, pos, end, () => pluralForm(open, parameterOperand, colon, head, tail, close), ref result);
     }
 
     private int ParseReference(int pos, string text, ref Operand result)
@@ -450,7 +450,7 @@ namespace NorveVia.Platform.Localization.Build.Core
       end = MatchIdentifier(pos, text);
       if (end >= 0)
         key = new NToken(pos, end);
-      return Complete(_referenceMemo, pos, end, () => (Operand)reference(key), ref result);
+      return Complete(_referenceMemo, pos, end, () => reference(key), ref result);
     }
 
     private int ParseParameter(int pos, string text, ref Operand result)
@@ -470,7 +470,7 @@ namespace NorveVia.Platform.Localization.Build.Core
         if (end >= 0)
           name = new NToken(afterDollar, end);
       }
-      return Complete(_parameterMemo, pos, end, () => (Operand)parameter(dollar, name), ref result);
+      return Complete(_parameterMemo, pos, end, () => parameter(dollar, name), ref result);
     }
 
     private int ParseLiteral(int pos, string text, ref Operand result)
@@ -634,12 +634,12 @@ namespace NorveVia.Platform.Localization.Build.Core
       return new Nemerle.Builtins.Tuple<int, List<Item>>(end, items);
     }
 
-    protected string GetText(NToken tok)
+    private string GetText(NToken tok)
     {
-      return _parsingSource.OriginalText.Substring(tok.StartPos, checked(tok.EndPos - tok.StartPos));
+      return _parsingSource.OriginalText.Substring(tok.StartPos, tok.EndPos - tok.StartPos);
     }
 
-    protected Location GetLocation(NToken tok)
+    private Location GetLocation(NToken tok)
     {
       return new Location(_parsingSource, tok.StartPos, tok.EndPos);
     }
